@@ -324,7 +324,7 @@ public partial class RefreshManagerWindow : Window
                     return;
                 }
 
-                (_, string bundleId) =
+                (_, string bundleId, _) =
                     IpaLibraryService.ReadIpaMetadata(ipaPath);
 
                 // The bundle ID is read again from the chosen file and compared without regard to

@@ -60,7 +60,7 @@ public sealed class DeviceDashboardService
     /// </summary>
     private static string MaskIdentifier(string udid)=>udid.Length>8?"•••• "+udid[^6..]:"••••";
     internal static string? FindValue(Dictionary<string,string>values,string key)=>values.TryGetValue(key,out var v)?v:null;
-    private static Dictionary<string,string>ParseOutput(string? output)
+    internal static Dictionary<string,string>ParseOutput(string? output)
     {
         var values=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
         if(string.IsNullOrWhiteSpace(output))return values;
@@ -82,7 +82,7 @@ public sealed class DeviceDashboardService
     private static int? ParsePercent(string? text)=>int.TryParse(text?.Trim().TrimEnd('%'),NumberStyles.Integer,CultureInfo.InvariantCulture,out var p)&&p is>=0 and <=100?p:null;
     private static bool? ParseBoolean(string? text)=>text?.Trim().ToLowerInvariant() switch{"true"or"yes"or"1"=>true,"false"or"no"or"0"=>false,_=>null};
     private static long? ParseBytes(string? text)=>long.TryParse(text?.Trim(),NumberStyles.Integer,CultureInfo.InvariantCulture,out var value)&&value>=0?value:null;
-    private static async Task<string?> RunAsync(string executable,IEnumerable<string> args,CancellationToken cancellationToken)
+    internal static async Task<string?> RunAsync(string executable,IEnumerable<string> args,CancellationToken cancellationToken)
     {
         var startInfo=new ProcessStartInfo(executable){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};
         foreach(var arg in args)startInfo.ArgumentList.Add(arg);
