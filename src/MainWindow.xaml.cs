@@ -79,13 +79,15 @@ public partial class MainWindow : Window
             ? (true, $"Connected · {appleAccount.TeamName}")
             : (false, appleFailureStatus ?? "Not connected");
 
+    private bool CertificateReady => certificate is { IsExpired: false } && profilePath is not null;
+
+    private bool CanInstall => prepared is not null && !installing && backend.IsAvailable && (CertificateReady || appleAccount is not null);
+
     public V14WorkflowSnapshot V14ReadWorkflowSnapshot()
     {
-        var certificateReady = certificate is { IsExpired: false } && profilePath is not null;
-        var canInstall = prepared is not null && !installing && backend.IsAvailable && (certificateReady || appleAccount is not null);
         var signingStatus =
             !backend.IsAvailable ? backend.Status + ". " + backend.Details :
-            certificateReady ? "Signing with your certificate and provisioning profile." :
+            CertificateReady ? "Signing with your certificate and provisioning profile." :
             appleAccount is not null ? $"Signing with your Apple Account ({appleAccount.TeamName})." :
             "Sign in to an Apple Account, or choose a certificate and a provisioning profile.";
         return new V14WorkflowSnapshot(
@@ -93,7 +95,7 @@ public partial class MainWindow : Window
             prepared is not null,
             prepared?.Name ?? "",
             prepared?.Path ?? "",
-            canInstall,
+            CanInstall,
             prepared?.BundleId ?? "",
             prepared?.Version ?? "",
             prepared?.FileSize ?? "",
@@ -136,7 +138,7 @@ public partial class MainWindow : Window
 
     public bool V14StartPreparedInstall()
     {
-        if (!V14ReadWorkflowSnapshot().CanInstall || prepared is null)
+        if (!CanInstall || prepared is null)
         {
             return false;
         }
@@ -160,7 +162,7 @@ public partial class MainWindow : Window
         status = "";
         stage = "Starting the signing backend";
         details = $"{ipa.Name} → {device.Name}";
-        var useCertificate = certificate is { IsExpired: false } && profilePath is not null;
+        var useCertificate = CertificateReady;
         try
         {
             var result = await signing.InstallAsync(
@@ -182,11 +184,11 @@ public partial class MainWindow : Window
             status = exception.Message;
         }
 
-        if (!success)
+        stage = success ? "Installation completed" : "Installation failed";
+        if (success)
         {
-            stage = "Installation failed";
+            progress = 100;
         }
-        progress = success ? 100 : progress;
         installing = false;
         try
         {

@@ -10,12 +10,7 @@ namespace VallaNex;
 
 public sealed class SigningBackendService
 {
-    private readonly string executable;
-
-    public SigningBackendService(string? executable = null)
-    {
-        this.executable = executable ?? AppPaths.BackendExecutable;
-    }
+    private readonly string executable = AppPaths.BackendExecutable;
 
     public async Task<SigningBackendInfo> DetectAsync()
     {

@@ -36,6 +36,15 @@ public class SigningTests
     }
 
     [Fact]
+    public async Task Backend_is_detected_with_its_version()
+    {
+        var info = await new SigningBackendService().DetectAsync();
+
+        Assert.True(info.IsAvailable, info.Details);
+        Assert.Equal("0.9.0-stand-in", info.Version);
+    }
+
+    [Fact]
     public async Task Install_through_the_backend_puts_the_app_on_the_device()
     {
         using var device = new SimulatedDevice();
