@@ -67,6 +67,13 @@ public partial class V14WorkspaceView : UserControl
         {
             if (initialized)
             {
+                workflowSync.Start();
+                if (appleConnectionActive)
+                {
+                    appleConnectionTimer.Start();
+                }
+
+                await RefreshOverviewAsync();
                 return;
             }
 
