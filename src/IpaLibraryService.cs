@@ -111,11 +111,11 @@ public sealed class IpaLibraryService
         using var stream = plistEntry.Open();
         var parsed = PropertyListParser.Parse(stream);
         if (parsed is not NSDictionary plist) throw new InvalidDataException("Invalid IPA Info.plist.");
-        static string? Get(string key, ref NSDictionary value) => value.ContainsKey(key) ? value[key]?.ToString() : null;
-        var bundleId = Get("CFBundleIdentifier", ref plist);
+        static string? Get(string key, NSDictionary dictionary) => dictionary.ContainsKey(key) ? dictionary[key]?.ToString() : null;
+        var bundleId = Get("CFBundleIdentifier", plist);
         if (string.IsNullOrWhiteSpace(bundleId)) throw new InvalidDataException("IPA is missing an application bundle ID.");
-        var name = Get("CFBundleDisplayName", ref plist) ?? Get("CFBundleName", ref plist) ?? bundleId!;
-        var version = Get("CFBundleShortVersionString", ref plist) ?? Get("CFBundleVersion", ref plist) ?? "Unknown";
-        return (name, bundleId!, version);
+        var name = Get("CFBundleDisplayName", plist) ?? Get("CFBundleName", plist) ?? bundleId;
+        var version = Get("CFBundleShortVersionString", plist) ?? Get("CFBundleVersion", plist) ?? "Unknown";
+        return (name, bundleId, version);
     }
 }

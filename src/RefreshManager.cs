@@ -36,7 +36,7 @@ public sealed class RefreshManagerService
                 StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 group => group.Key,
-                group => (IReadOnlyList<LibraryIpaEntry>)group
+                group => group
                     .OrderByDescending(item => item.ImportedUtc)
                     .ToArray(),
                 StringComparer.OrdinalIgnoreCase);
@@ -91,7 +91,7 @@ public sealed class RefreshManagerService
         }
 
         var metadata = IpaLibraryService.ReadIpaMetadata(expectedFile);
-        if (!metadata.Item2.Equals(
+        if (!metadata.BundleId.Equals(
             installedBundleId,
             StringComparison.OrdinalIgnoreCase))
         {

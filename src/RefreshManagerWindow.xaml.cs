@@ -96,10 +96,7 @@ public partial class RefreshManagerWindow : Window
 
         try
         {
-            IReadOnlyList<RefreshCandidate> result =
-                await refreshService.GetCandidatesAsync();
-
-            candidates = result.ToList();
+            candidates = (await refreshService.GetCandidatesAsync()).ToList();
             // Example: 12 installed apps, 3 of them with a saved IPA, show "3 ready / 12 installed
             // apps".
             SummaryText.Text =
@@ -309,9 +306,7 @@ public partial class RefreshManagerWindow : Window
                     Owner = this
                 };
 
-                bool? selected = library.ShowDialog();
-
-                ipaPath = selected == true
+                ipaPath = library.ShowDialog() == true
                     ? library.SelectedIpaPath
                     : null;
 
@@ -403,10 +398,7 @@ public partial class RefreshManagerWindow : Window
     /// </summary>
     private async Task ScanAsyncAfterSelection()
     {
-        IReadOnlyList<RefreshCandidate> result =
-            await refreshService.GetCandidatesAsync();
-
-        candidates = result.ToList();
+        candidates = (await refreshService.GetCandidatesAsync()).ToList();
         SummaryText.Text =
             $"{candidates.Count(c => c.HasSavedIpa)} ready  /  {candidates.Count} installed apps";
 

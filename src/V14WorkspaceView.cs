@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using VallaNex;
 
 namespace VallaNex;
 
@@ -658,7 +657,7 @@ public partial class V14WorkspaceView : UserControl
     private void DropZone_DragOver(object sender, DragEventArgs e)
     {
         e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) && e.Data.GetData(DataFormats.FileDrop) is string[] f && f.Length > 0 && f.All(f => f.EndsWith(".ipa", StringComparison.OrdinalIgnoreCase)) ? DragDropEffects.Copy : DragDropEffects.None;
-        DropZone.BorderBrush = e.Effects == DragDropEffects.Copy ? new SolidColorBrush(Color.FromRgb(244, 244, 244)) : (Brush)new SolidColorBrush(Color.FromRgb(92, 96, 100));
+        DropZone.BorderBrush = e.Effects == DragDropEffects.Copy ? new SolidColorBrush(Color.FromRgb(244, 244, 244)) : new SolidColorBrush(Color.FromRgb(92, 96, 100));
         e.Handled = true;
     }
     private void DropZone_DragLeave(object sender, DragEventArgs e) => DropZone.BorderBrush = new SolidColorBrush(Color.FromRgb(92, 96, 100));
@@ -738,7 +737,7 @@ public partial class V14WorkspaceView : UserControl
     }
     private void QueueSelection_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (ReviewPanel.Visibility == Visibility.Visible && QueueList.SelectedItem is IpaQueueEntry selected && Host is MainWindow host)
+        if (ReviewPanel.Visibility == Visibility.Visible && QueueList.SelectedItem is IpaQueueEntry selected && Host is { } host)
         {
             var snapshot = host.V14ReadWorkflowSnapshot();
             if (!snapshot.Installing && !string.Equals(snapshot.IpaPath, selected.Path, StringComparison.OrdinalIgnoreCase))
@@ -891,7 +890,7 @@ public partial class V14WorkspaceView : UserControl
             {
                 return;
             }
-            DwmSetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(window).Handle, 20 /* DWMWA_USE_IMMERSIVE_DARK_MODE */, ref enabled, Marshal.SizeOf<int>());
+            DwmSetWindowAttribute(new WindowInteropHelper(window).Handle, 20 /* DWMWA_USE_IMMERSIVE_DARK_MODE */, ref enabled, Marshal.SizeOf<int>());
         }
         catch (DllNotFoundException) { }
         catch (EntryPointNotFoundException) { }
