@@ -21,9 +21,9 @@ public sealed class DeviceDashboardService
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(9);
     public async Task<DeviceDashboardInfo> ReadAsync(CancellationToken cancellationToken = default)
     {
-        var paths=SettingsManager.Load();
-        var exe=Path.Combine(paths.LibimobiledevicePath,"idevice_id.exe");
-        var info=Path.Combine(paths.LibimobiledevicePath,"ideviceinfo.exe");
+        var settings=SettingsManager.Load();
+        var exe=Path.Combine(settings.LibimobiledevicePath,"idevice_id.exe");
+        var info=Path.Combine(settings.LibimobiledevicePath,"ideviceinfo.exe");
         if(!File.Exists(exe)||!File.Exists(info))return Offline("The device tools could not be found. Check Settings → Tools.");
         var ids=await RunAsync(exe,new[]{"-l"},cancellationToken);
         // Takes the first non-empty line and its first space-separated token, so a line such as

@@ -62,7 +62,7 @@ public partial class DeviceDashboardWindow:Window
                 }
                 else StorageDetailText.Text="Available capacity not reported";
             }
-            else { StorageText.Text="Unavailable"; StorageDetailText.Text=info.StorageFreeBytes is long fo?FormatSize(fo)+" reported free (total unavailable)":"Storage capacity not reported"; }
+            else { StorageText.Text="Unavailable"; StorageDetailText.Text=info.StorageFreeBytes is long reportedFree?FormatSize(reportedFree)+" reported free (total unavailable)":"Storage capacity not reported"; }
             StatusText.Text=info.StatusMessage;
         }
         catch(OperationCanceledException){}
