@@ -8,12 +8,7 @@ namespace VallaNex;
 
 public sealed class PairingManager
 {
-    private readonly string executable;
-
-    public PairingManager(string? executable = null)
-    {
-        this.executable = executable ?? AppPaths.PairingBackendExecutable;
-    }
+    private readonly string executable = AppPaths.PairingBackendExecutable;
 
     public async Task<PairingOperationResult> ScanAsync(CancellationToken cancellationToken = default)
     {

@@ -27,7 +27,16 @@ public class PairingAndSettingsTests
             Assert.Contains("No device connected", noDevice.Error);
         }
 
-        Assert.False((await new PairingManager(Path.Combine(AppPaths.ToolsDirectory, "missing.exe")).ScanAsync()).Success);
+        var backend = AppPaths.PairingBackendExecutable;
+        File.Move(backend, backend + ".moved");
+        try
+        {
+            Assert.False((await new PairingManager().ScanAsync()).Success);
+        }
+        finally
+        {
+            File.Move(backend + ".moved", backend);
+        }
     }
 
     [Fact]
